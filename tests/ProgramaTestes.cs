@@ -43,20 +43,20 @@ public class ProgramaTestes
     public void LeituraTemCpuEMemoria()
     {
         using Process p = Iniciar(18101, presentMon);
-        JsonElement cpu = default;
         JsonElement raiz = default;
+        JsonElement carga = default;
         for (int i = 0; i < 50; i++)
         {
             raiz = JsonDocument.Parse(Get(18101, "/")).RootElement;
             if (raiz.GetProperty("pronto").GetBoolean())
             {
-                cpu = Hw(raiz, "Cpu");
-                if (cpu.GetProperty("sensores")[0].GetProperty("valor").ValueKind == JsonValueKind.Number) break;
+                carga = Hw(raiz, "Cpu").GetProperty("sensores")[0];
+                if (carga.GetProperty("valor").ValueKind == JsonValueKind.Number) break;
             }
             Thread.Sleep(200);
         }
-        Assert.Equal("Load", cpu.GetProperty("sensores")[0].GetProperty("tipo").GetString());
-        Assert.Equal(JsonValueKind.Number, cpu.GetProperty("sensores")[0].GetProperty("valor").ValueKind);
+        Assert.Equal("Load", carga.GetProperty("tipo").GetString());
+        Assert.Equal(JsonValueKind.Number, carga.GetProperty("valor").ValueKind);
         Assert.NotEmpty(Hw(raiz, "Memory").GetProperty("sensores").EnumerateArray());
         Get(18101, "/sair");
     }
