@@ -42,7 +42,8 @@ public static class Programa
 
     public static int Main(string[] args)
     {
-        if (args.Length > 0) int.TryParse(args[0], out porta);
+        int n;
+        if (args.Length > 0 && int.TryParse(args[0], out n)) porta = n;
         if (args.Length > 1) presentMon = args[1];
 
         pc = new Computer();
@@ -111,6 +112,8 @@ public static class Programa
         if (presentMon == null || !File.Exists(presentMon)) return "{\"ok\":false,\"erro\":\"PresentMon não encontrado\"}";
         if (string.IsNullOrEmpty(csv)) return "{\"ok\":false,\"erro\":\"sem arquivo de saída\"}";
         if (csv.IndexOf('"') >= 0 || csv.EndsWith("\\")) return "{\"ok\":false,\"erro\":\"arquivo de saída inválido\"}";
+        csv = Path.GetFullPath(csv);   // so dentro da pasta temporaria
+        if (!csv.StartsWith(Path.GetTempPath(), StringComparison.Ordinal)) return "{\"ok\":false,\"erro\":\"arquivo de saída inválido\"}";
         if (fps != null && !fps.HasExited) return "{\"ok\":true,\"ja\":true}";
 
         try { if (File.Exists(csv)) File.Delete(csv); } catch { }
@@ -133,6 +136,7 @@ public static class Programa
             psi.CreateNoWindow = true;
             psi.RedirectStandardError = true;
             psi.RedirectStandardOutput = true;
+            FpsParar();   // libera a anterior, que ja terminou
             fps = Process.Start(psi);
             fps.BeginOutputReadLine();
             fps.BeginErrorReadLine();
@@ -146,6 +150,7 @@ public static class Programa
         try
         {
             if (fps != null && !fps.HasExited) { fps.Kill(); fps.WaitForExit(3000); }
+            if (fps != null) fps.Dispose();
         }
         catch { }
         fps = null;
@@ -176,7 +181,7 @@ public static class Programa
 
     private static string Num(float? v)
     {
-        if (!v.HasValue) return "null";
+        if (!v.HasValue || !float.IsFinite(v.Value)) return "null";
         return v.Value.ToString("0.##", CultureInfo.InvariantCulture);
     }
 

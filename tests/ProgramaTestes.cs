@@ -14,7 +14,7 @@ public class ProgramaTestes
     private static readonly string presentMon = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../stubs/PresentMon"));
     private static readonly HttpClient cliente = new HttpClient();
 
-    private static Process Iniciar(int porta, string pm, bool pronto = true)
+    private static Process Iniciar(int porta, string pm, bool pronto = true, string tmp = null)
     {
         ProcessStartInfo psi = new ProcessStartInfo("dotnet");
         psi.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "KillLagSensores.dll"));
@@ -22,6 +22,7 @@ public class ProgramaTestes
         psi.ArgumentList.Add(pm);
         psi.RedirectStandardOutput = true;
         psi.RedirectStandardError = true;
+        if (tmp != null) psi.Environment["TMPDIR"] = tmp;
         Process p = Process.Start(psi);
         if (pronto) Assert.Equal("pronto " + porta, p.StandardOutput.ReadLine());
         return p;
@@ -112,10 +113,16 @@ public class ProgramaTestes
     [Fact]
     public void CapturaRecusaPedidosInvalidos()
     {
-        using (Process p = Iniciar(18106, presentMon))
+        string pasta = Directory.CreateTempSubdirectory().FullName;
+        string fora = Path.Combine(pasta, "fora.csv");
+        File.WriteAllText(fora, "dados");
+        using (Process p = Iniciar(18106, presentMon, true, Path.Combine(pasta, "tmp")))
         {
             Assert.Contains("sem arquivo de saída", Get(18106, "/fps/iniciar"));
             Assert.Contains("arquivo de saída inválido", Get(18106, "/fps/iniciar?csv=a%22b.csv"));
+            // fora da pasta temporaria: recusado, e o arquivo fica como estava
+            Assert.Contains("arquivo de saída inválido", Get(18106, "/fps/iniciar?csv=" + Uri.EscapeDataString(fora)));
+            Assert.Equal("dados", File.ReadAllText(fora));
             Get(18106, "/sair");
         }
         using (Process p = Iniciar(18107, presentMon + ".nao"))

@@ -117,7 +117,9 @@ namespace LibreHardwareMonitor.Hardware
             ocupadoAnt = ocupado;
             totalAnt = total;
             foreach (Sensor s in sensores)
-                if (s.Fonte != null) s.Definir(int.Parse(File.ReadAllText(s.Fonte)) / 1000f);
+                if (s.Fonte != null)
+                    try { s.Definir(int.Parse(File.ReadAllText(s.Fonte)) / 1000f); }
+                    catch (IOException) { }   // zona sem leitura agora (ex.: dispositivo desligado)
         }
 
         private void Memoria()
